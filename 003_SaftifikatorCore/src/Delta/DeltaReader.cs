@@ -1,5 +1,4 @@
 using System.Data;
-using Saftifikator.Core.Compose;
 
 namespace Saftifikator.Core.Delta;
 
@@ -366,15 +365,15 @@ public sealed class DeltaReader
 
     // ---------- Delta-отчет: проверочен източник ----------
     // Оборотна ведомост от fAccountTurnovers за всички евро сметки; крайната дата е включителна.
-    public List<(string Account, decimal DInB, decimal CInB, decimal Db, decimal Cr, decimal FDb, decimal FCr)>
+    public List<(string Number, decimal StartDebit, decimal StartCredit, decimal Db, decimal Cr, decimal EndDebit, decimal EndCredit)>
         ReadDeltaTurnoverReport(DateTime start, DateTime endInclusive) =>
         _db.Query("""
             DECLARE @list nvarchar(max) = STUFF((SELECT ',' + CAST(AccountID AS varchar(20)) FROM Accounts WHERE IsEuro = 1 AND Level > 1 FOR XML PATH('')), 1, 1, '');
             SELECT Account, InitialDebitBalance, InitialCreditBalance, DebitTurnover, CreditTurnover, FinalDebitTurnover, FinalCreditTurnover
             FROM dbo.fAccountTurnovers(@list, 0, @start, @end)
             """,
-            r => (Account: r.Str("Account"), DInB: r.Dec("InitialDebitBalance"), CInB: r.Dec("InitialCreditBalance"),
+            r => (Number: r.Str("Account"), StartDebit: r.Dec("InitialDebitBalance"), StartCredit: r.Dec("InitialCreditBalance"),
                 Db: r.Dec("DebitTurnover"), Cr: r.Dec("CreditTurnover"),
-                FDb: r.Dec("FinalDebitTurnover"), FCr: r.Dec("FinalCreditTurnover")),
+                EndDebit: r.Dec("FinalDebitTurnover"), EndCredit: r.Dec("FinalCreditTurnover")),
             ("@start", start), ("@end", endInclusive));
 }

@@ -1,4 +1,3 @@
-using Saftifikator.Core.Validation;
 
 namespace Saftifikator.Core.Export;
 
@@ -68,8 +67,8 @@ public static class IssuesExport
                 // there is no empty entry.
                 var why = string.Join("; ", new[] { p.NeedsId ? p.Reason : null, p.NeedsCity ? "няма град" : null }.Where(x => x != null));
                 enrich.Add(p.CompanyID.ToString(), p.Name, p.Bulstat, p.VatNumber,
-                    new XlsxCell(p.Id, p.NeedsId ? XlsxStyle.Amount : XlsxStyle.Text),
-                    new XlsxCell(p.City, p.NeedsCity ? XlsxStyle.Amount : XlsxStyle.Text),
+                    new XlsxCell(p.Id, p.NeedsId ? XlsxStyle.Amount : XlsxStyle.Normal),
+                    new XlsxCell(p.City, p.NeedsCity ? XlsxStyle.Amount : XlsxStyle.Normal),
                     p.Country, p.RelatedParty ? "да" : "", why);
             }
             // The title and the header take two rows, so the partner sheet is added only when at
@@ -88,7 +87,7 @@ public static class IssuesExport
             {
                 // The Amount style is used as the highlight for cells that need action. The same
                 // trick marks the yellow cells on the partner sheet and the "НЕ" in the controls.
-                var style = a.Attention.Length > 0 ? XlsxStyle.Amount : XlsxStyle.Text; // highlights the NRA account and the action
+                var style = a.Attention.Length > 0 ? XlsxStyle.Amount : XlsxStyle.Normal; // highlights the NRA account and the action
                 chart.Add(new XlsxCell(a.Number), new XlsxCell(a.Description),
                     new XlsxCell(a.Nra, style), new XlsxCell(a.NraName),
                     new XlsxCell(a.Source), new XlsxCell(a.Attention, style));

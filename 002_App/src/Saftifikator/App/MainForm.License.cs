@@ -41,7 +41,7 @@ public sealed partial class MainForm
     private void FillLicenseTab(LicenseStatus s)
     {
         _licHeadline.Text = s.Headline;
-        _licHeadline.ForeColor = s.Level >= CheckLevel.Soft ? Amber : s.IsActivated ? Green : Petrol;
+        _licHeadline.ForeColor = s.Level >= LicenseLevel.Warning ? Amber : s.IsActivated ? Green : Petrol;
         _licDetail.Text = s.Detail ?? "";
 
         var lines = new List<string>();

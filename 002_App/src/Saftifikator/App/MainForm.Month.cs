@@ -1,5 +1,4 @@
 using Saftifikator.Core;
-using Saftifikator.Core.Checks.Controls;
 using Saftifikator.Core.Export;
 using Saftifikator.Core.Nomenclature;
 using Saftifikator.Core.Profile;

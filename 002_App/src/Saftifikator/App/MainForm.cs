@@ -1,5 +1,4 @@
 using Saftifikator.Core;
-using Saftifikator.Core.Checks.Controls;
 using Saftifikator.Core.Delta;
 using Saftifikator.Core.Export;
 using Saftifikator.Core.Licensing;
@@ -744,8 +743,8 @@ public sealed partial class MainForm : Form
     {
         var s = _license.Status;
         _licenseBar.Text = "Лиценз: " + s.Headline;
-        _licenseBar.BackColor = s.Level >= CheckLevel.Soft ? AmberBack : Paper;
-        _licenseBar.ForeColor = s.Level >= CheckLevel.Soft ? Amber
+        _licenseBar.BackColor = s.Level >= LicenseLevel.Warning ? AmberBack : Paper;
+        _licenseBar.ForeColor = s.Level >= LicenseLevel.Warning ? Amber
             : s.IsActivated ? Green : Color.DimGray;
         FillLicenseTab(s);
     }
