@@ -23,6 +23,10 @@ public sealed class AppSettings
     public string VatFilesFolder { get; set; } = "";
     public string ProfilesFolder { get; set; } = "";
     public string OutputFolder { get; set; } = "";
+    /// <summary>The maker's licence server.</summary>
+    public string LicenseServer { get; set; } = "https://license.zalvavia.example/";
+    /// <summary>The maker's update server.</summary>
+    public string UpdateServer { get; set; } = "https://update.zalvavia.example/";
 
     public static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Saftifikator", "settings.json");
