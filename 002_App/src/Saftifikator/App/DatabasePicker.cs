@@ -203,16 +203,16 @@ internal sealed class DatabasePicker : Form
         {
             // The three short columns keep a fixed width scaled to the monitor; the company
             // column takes what is left.
-            int code = LogicalToDeviceUnits(60);
-            int eik = LogicalToDeviceUnits(120);
-            int database = LogicalToDeviceUnits(240);
+            int code = (int)(60 * AutoScaleFactor.Width);
+            int eik = (int)(120 * AutoScaleFactor.Width);
+            int database = (int)(240 * AutoScaleFactor.Width);
 
             _list.Columns[1].Width = code;
             _list.Columns[2].Width = eik;
             _list.Columns[3].Width = database;
             // The scroll bar width is always subtracted, so no horizontal bar appears when the
             // vertical one shows; the company column never drops below 200 logical pixels.
-            _list.Columns[0].Width = Math.Max(LogicalToDeviceUnits(200), _list.ClientSize.Width - code - eik - database - SystemInformation.VerticalScrollBarWidth);
+            _list.Columns[0].Width = Math.Max((int)(200 * AutoScaleFactor.Width), _list.ClientSize.Width - code - eik - database - SystemInformation.VerticalScrollBarWidth);
         }
         finally
         {

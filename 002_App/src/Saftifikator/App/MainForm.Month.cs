@@ -48,7 +48,7 @@ public sealed partial class MainForm
 
      private TabPage BuildMonthTab()
     {
-        int ScaledWidth(int at96) => _controls.LogicalToDeviceUnits(at96);
+        int ScaledWidth(int at96) => (int)(at96 * AutoScaleFactor.Width); // Mono has no LogicalToDeviceUnits
 
         _month.Items.AddRange(MonthNames);
         _saveButton = Btn("Запиши файла", async (_, _) => await SaveAsync());
@@ -83,7 +83,7 @@ public sealed partial class MainForm
             if (split.Height < 160) return;
             // 380 px at 96 dpi to the list of controls, at most three quarters of the height;
             // the rest to the things left unfinished.
-            var want = Math.Min(split.LogicalToDeviceUnits(380), split.Height * 3 / 4);
+            var want = Math.Min((int)(380 * AutoScaleFactor.Height), split.Height * 3 / 4);
             try { split.SplitterDistance = Math.Max(split.Panel1MinSize, want); }
             catch (InvalidOperationException) { /* panels not yet sized */ }
         };

@@ -831,7 +831,7 @@ public sealed partial class MainForm : Form
                 Application.DoEvents();
                 await Task.Delay(150);
                 using var bmp = new Bitmap(Width, Height);
-                DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size); // Mono's DrawToBitmap leaves out the child controls
                 bmp.Save(Path.Combine(ShotsDir!, $"{i + 1}-{_tabs.TabPages[i].Name}.png"), System.Drawing.Imaging.ImageFormat.Png);
             }
 
@@ -842,7 +842,7 @@ public sealed partial class MainForm : Form
             await Task.Delay(150);
             {
                 using var bmp = new Bitmap(Width, Height);
-                DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size);
                 bmp.Save(Path.Combine(ShotsDir!, "5b-vrazka-drugi.png"), System.Drawing.Imaging.ImageFormat.Png);
             }
             _sources.SelectedIndex = 0;
@@ -860,7 +860,7 @@ public sealed partial class MainForm : Form
                     Application.DoEvents();
                     await Task.Delay(150);
                     using var bmp = new Bitmap(picker.Width, picker.Height);
-                    picker.DrawToBitmap(bmp, new Rectangle(0, 0, picker.Width, picker.Height));
+                    using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(picker.Location, Point.Empty, picker.Size);
                     bmp.Save(Path.Combine(ShotsDir!, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
                 picker.Close();
