@@ -13,6 +13,9 @@ REASONS = {
 
 
 class Refuse(BaseHTTPRequestHandler):
+    def log_message(self, *args):
+        pass
+
     def do_POST(self):
         self.rfile.read(int(self.headers.get("Content-Length") or 0))
         reason = REASONS.get(self.path.rstrip("/"), "Непозната заявка към лицензния сървър.")
