@@ -34,5 +34,7 @@ args=() prev=""
 for a in "$@"; do [[ "$prev" == --shots || "$prev" == --conn || "$prev" == --import ]] && args+=("$(realpath -m "$a")") || args+=("$a"); prev=$a; done
 cd "$root/002_App/bin/Debug/net48"
 export MONO_IOMAP=all
+# Mono's X input method crashes on keys it has to look up (Xutf8LookupString); plain key lookup instead.
+export MONO_WINFORMS_XIM_STYLE=disabled
 if [[ -n "${DISPLAY:-}" ]]; then mono Saftifikator.exe "${args[@]}"
 else xvfb-run -a -s "-screen 0 1280x1024x24" mono Saftifikator.exe "${args[@]}"; fi

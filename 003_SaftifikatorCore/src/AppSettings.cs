@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Saftifikator.Core.Checks;
 using Saftifikator.Core.Delta;
 
@@ -31,12 +32,12 @@ public sealed class AppSettings
     public static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Saftifikator", "settings.json");
 
-    public string EffectiveVatFilesFolder => VatFilesFolder.Length > 0 ? VatFilesFolder : VatFiles.DefaultRoot;
-    public string EffectiveProfilesFolder => ProfilesFolder.Length > 0 ? ProfilesFolder : AppPaths.Companies;
-    public string EffectiveOutputFolder => OutputFolder.Length > 0 ? OutputFolder
+    [JsonIgnore] public string EffectiveVatFilesFolder => VatFilesFolder.Length > 0 ? VatFilesFolder : VatFiles.DefaultRoot;
+    [JsonIgnore] public string EffectiveProfilesFolder => ProfilesFolder.Length > 0 ? ProfilesFolder : AppPaths.Companies;
+    [JsonIgnore] public string EffectiveOutputFolder => OutputFolder.Length > 0 ? OutputFolder
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Saftifikator");
 
-    public bool HasConnection => Server.Trim().Length > 0 && Database.Trim().Length > 0;
+    [JsonIgnore] public bool HasConnection => Server.Trim().Length > 0 && Database.Trim().Length > 0;
 
     /// <summary>A missing file gives the defaults.</summary>
     public static AppSettings Load() => File.Exists(FilePath)
