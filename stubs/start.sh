@@ -29,7 +29,7 @@ settings.update(LicenseServer="http://127.0.0.1:8765/", UpdateServer="http://127
 json.dump(settings, open(path, "w", encoding="utf-8"), indent=2, ensure_ascii=False)
 PY
 
-dotnet build "$root/002_App/Saftifikator.App.csproj" -nologo -v q >/dev/null
+dotnet build "$root/002_App/Saftifikator.App.csproj" -nologo -v q -clp:ErrorsOnly
 args=() prev=""
 for a in "$@"; do [[ "$prev" == --shots || "$prev" == --conn || "$prev" == --import ]] && args+=("$(realpath -m "$a")") || args+=("$a"); prev=$a; done
 cd "$root/002_App/bin/Debug/net48"

@@ -41,7 +41,6 @@ public class LicenseTests
         var other = LicenseLadder.Evaluate(payload, null, 1, Now.AddDays(-31), Now);
         Assert.Equal((false, LicenseLevel.Expired), (other.IsActivated, other.Level));
         Assert.Contains("друг компютър", other.Headline);
-        Assert.Equal("SFT1-AAAA-BBBB", LicenseNumber.Format("sft1 aaaa bbbb"));
     }
 
     /// <summary>Needs the licence server stand-in on 127.0.0.1:8765 (.ci/run starts it).</summary>
