@@ -33,16 +33,21 @@ internal static class TSql
         return (database, sql);
     }
 
-    /// <summary>Index of the parenthesis that closes the one open at <paramref name="open"/>.</summary>
-    static int Close(string s, int open)
+    /// <summary>
+    /// Where the expression starting at <paramref name="from"/> ends: the parenthesis that closes the one it sits in,
+    /// a ";" outside parentheses, or the end of the text. String literals are skipped.
+    /// </summary>
+    static int End(string s, int from)
     {
-        for (int i = open, depth = 0; i < s.Length; i++)
+        int i = from;
+        for (int depth = 0; i < s.Length; i++)
         {
             if (s[i] == '\'') i = s.IndexOf('\'', i + 1);
             else if (s[i] == '(') depth++;
-            else if (s[i] == ')' && --depth == 0) return i;
+            else if (s[i] == ')' && depth-- == 0) break;
+            else if (s[i] == ';' && depth == 0) break;
         }
-        throw new FormatException("Unbalanced parentheses.");
+        return i;
     }
 
     /// <summary>DECLARE @v type = expr; … @v … → … (expr) ….</summary>
@@ -51,13 +56,7 @@ internal static class TSql
         Match m;
         while ((m = Regex.Match(sql, @"^\s*DECLARE\s+@(\w+)\s+\w+(\s*\([^)]*\))?\s*=\s*", I)).Success)
         {
-            int end = m.Index + m.Length, depth = 0;
-            for (; end < sql.Length && !(depth == 0 && sql[end] == ';'); end++)
-            {
-                if (sql[end] == '\'') end = sql.IndexOf('\'', end + 1);
-                else if (sql[end] == '(') depth++;
-                else if (sql[end] == ')') depth--;
-            }
+            var end = End(sql, m.Index + m.Length);
             var expr = sql.Substring(m.Index + m.Length, end - m.Index - m.Length).Trim();
             var rest = end < sql.Length ? sql[(end + 1)..] : "";
             sql = Regex.Replace(rest, "@" + m.Groups[1].Value + @"\b", _ => "(" + expr + ")");
@@ -91,14 +90,7 @@ internal static class TSql
         var tops = Regex.Matches(sql, @"\bSELECT\s+TOP\s+(\d+)\s+", I).Cast<Match>().Reverse();
         foreach (var m in tops)
         {
-            int end = m.Index, depth = 0;
-            for (; end < sql.Length; end++)
-            {
-                if (sql[end] == '\'') end = sql.IndexOf('\'', end + 1);
-                else if (sql[end] == '(') depth++;
-                else if (sql[end] == ')' && depth-- == 0) break;
-                else if (sql[end] == ';' && depth == 0) break;
-            }
+            var end = End(sql, m.Index);
             var body = sql[(m.Index + m.Length)..end].TrimEnd();
             sql = sql[..m.Index] + "SELECT " + body + " LIMIT " + m.Groups[1].Value + sql[end..];
         }
@@ -111,7 +103,7 @@ internal static class TSql
         Match m;
         while ((m = Regex.Match(sql, @"\bOUTER\s+APPLY\s*\(", I)).Success)
         {
-            var close = Close(sql, m.Index + m.Length - 1);
+            var close = End(sql, m.Index + m.Length);
             var alias = Regex.Match(sql[(close + 1)..], @"^\s*(AS\s+)?\w+");
             var after = close + 1 + alias.Length;
             sql = sql[..m.Index] + "LEFT JOIN LATERAL (" + sql[(m.Index + m.Length)..after] + " ON TRUE" + sql[after..];
