@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts Сафтификатор on this machine (Linux, Mono, under Xvfb unless a display is set) with its stand-ins:
 # PostgreSQL with the demo Делта Про database (SqlServer/setup.sh), the licence server that refuses
-# (LicenseServer/server.py, 127.0.0.1:8765) and the update server (UpdateServer/serve.sh, 127.0.0.1:8766), and the
-# user's settings pointed at the last two. Installs Mono and Xvfb from Debian when missing.
+# (LicenseServer/server.py, 127.0.0.1:8765) and the update server (UpdateServer/serve.sh, 127.0.0.1:8766), with the
+# user's settings pointed at the last two, and Windows Explorer (Shell/explorer.exe, first on PATH).
+# Installs Mono and Xvfb from Debian when missing.
 # Usage: bash stubs/start.sh [program options]   e.g. --conn stubs/SqlServer/demo-connection.json
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -33,7 +34,7 @@ dotnet build "$root/002_App/Saftifikator.App.csproj" -nologo -v q -clp:ErrorsOnl
 args=() prev=""
 for a in "$@"; do [[ "$prev" == --shots || "$prev" == --conn || "$prev" == --import ]] && args+=("$(realpath -m "$a")") || args+=("$a"); prev=$a; done
 cd "$root/002_App/bin/Debug/net48"
-export MONO_IOMAP=all
+export MONO_IOMAP=all PATH="$root/stubs/Shell:$PATH"
 # Mono's X input method crashes on keys it has to look up (Xutf8LookupString); plain key lookup instead.
 export MONO_WINFORMS_XIM_STYLE=disabled
 if [[ -n "${DISPLAY:-}" ]]; then mono Saftifikator.exe "${args[@]}"

@@ -30,10 +30,8 @@ internal static class WinFormsCompat
         /// <summary>The grey cue text of an empty box (EM_SETCUEBANNER once the box has its window).</summary>
         public string PlaceholderText
         {
-            get => box.AccessibleDescription ?? "";
             set
             {
-                box.AccessibleDescription = value;
                 if (OnWindows) box.HandleCreated += (_, _) => SendMessage(box.Handle, EM_SETCUEBANNER, (IntPtr)1, value);
             }
         }
@@ -44,7 +42,6 @@ internal static class WinFormsCompat
         /// <summary>The 4.8 dialog shows its Description inside the window; there is no title to put it in.</summary>
         public bool UseDescriptionForTitle
         {
-            get => false;
             set { }
         }
     }

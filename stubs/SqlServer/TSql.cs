@@ -1,6 +1,6 @@
 // STAND-IN (part of the SQL Server stand-in): rewrites the T-SQL forms the given queries use into PostgreSQL,
 // by their syntax only. STUFF, YEAR, STRING_SPLIT, HAS_DBACCESS, try_cast_int and "+" on strings are functions
-// and an operator that setup.sql creates in every database.
+// and an operator that common.sql creates in every database.
 using System.Text;
 using System.Text.RegularExpressions;
 

@@ -1,4 +1,3 @@
-
 namespace Saftifikator.Core.Export;
 
 public static class IssuesExport
