@@ -10,7 +10,7 @@ namespace Saftifikator.Tests;
 
 public class CoreTests
 {
-    static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "saft-" + Guid.NewGuid().ToString("N"))).FullName;
+    internal static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "saft-" + Guid.NewGuid().ToString("N"))).FullName;
 
     internal static SaftHeader Header(string eik) => new()
     {

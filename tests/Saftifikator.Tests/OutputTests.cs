@@ -10,7 +10,7 @@ public class OutputTests
 {
     static MonthResult Month() => new SaftService(new LicenseService()).BuildMonth(DeltaTests.Demo, new ClientProfile(), 2026, 11, null);
 
-    static string TempFile(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "saft-" + Guid.NewGuid().ToString("N"))).FullName, name);
+    static string TempFile(string name) => Path.Combine(CoreTests.TempDir(), name);
 
     [Fact]
     public void Issues_workbook_reads_back_and_its_filled_partner_sheet_imports()

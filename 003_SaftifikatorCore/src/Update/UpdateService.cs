@@ -57,13 +57,13 @@ public sealed class UpdateService(string? server = null)
             if (!SignedByMaker(installer))
             {
                 File.Delete(installer);
-                AppLog.Info($"Версия {feed.Version} е свалена, но не е приета: не е подписана от {Signer}.");
-                return new UpdateInfo { Version = feed.Version, Message = $"Версия {feed.Version} е свалена, но не е приета: не е подписана от {Signer}." };
+                var refused = $"Версия {feed.Version} е свалена, но не е приета: не е подписана от {Signer}.";
+                AppLog.Info(refused);
+                return new UpdateInfo { Version = feed.Version, Message = refused };
             }
             File.WriteAllText(PendingFile, JsonSerializer.Serialize(new Feed(feed.Version, installer)));
             File.Delete(AppliedFile);
-            return new UpdateInfo { Version = feed.Version, Ready = true, Installer = installer,
-                Message = $"Версия {feed.Version} е свалена и ще се сложи при следващото пускане на програмата." };
+            return ReadyInfo(feed.Version, installer);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or IOException or FormatException)
         {
@@ -83,9 +83,14 @@ public sealed class UpdateService(string? server = null)
             File.Delete(AppliedFile);
             return null;
         }
-        return new UpdateInfo { Version = pending.Version, Ready = true, Installer = pending.Installer,
-            Message = $"Версия {pending.Version} е свалена и ще се сложи при следващото пускане на програмата." };
+        return ReadyInfo(pending.Version, pending.Installer);
     }
+
+    static UpdateInfo ReadyInfo(string version, string installer) => new()
+    {
+        Version = version, Ready = true, Installer = installer,
+        Message = $"Версия {version} е свалена и ще се сложи при следващото пускане на програмата.",
+    };
 
     /// <summary>Starts the new version's installer; the program then closes.</summary>
     public void Apply(UpdateInfo info)
