@@ -104,6 +104,9 @@ namespace Saftifikator.Setup
                     if (dlg.ShowDialog(this) == DialogResult.OK) _dir.Text = Path.Combine(dlg.SelectedPath, "Saftifikator");
             };
             _close.Click += (s, e) => Close();
+            // While the install runs Close is disabled, and Escape or the title bar's close button
+            // cannot close the window either.
+            FormClosing += (s, e) => e.Cancel |= e.CloseReason == CloseReason.UserClosing && !_close.Enabled;
             _install.Click += async (s, e) => await InstallAsync();
 
             // A missing payload takes precedence over any other unsupported reason, and either one
@@ -123,9 +126,9 @@ namespace Saftifikator.Setup
             // read controls.
             bool desktop = _desktop.Checked;
 
-            // Inputs stay disabled for the whole await, so a second click or a folder change
-            // cannot start a parallel install.
-            _install.Enabled = _browse.Enabled = _dir.Enabled = _desktop.Enabled = _launch.Enabled = false;
+            // Inputs and Close stay disabled for the whole await, so a second click or a folder
+            // change cannot start a parallel install, and the window cannot close mid-install.
+            _install.Enabled = _close.Enabled = _browse.Enabled = _dir.Enabled = _desktop.Enabled = _launch.Enabled = false;
             _status.ForeColor = Color.DimGray;
             UseWaitCursor = true;
             try
@@ -138,6 +141,7 @@ namespace Saftifikator.Setup
                 // This runs after the await, back on the UI thread, so the launch checkbox can be
                 // read directly; the program is started before the window closes.
                 if (_launch.Checked) Installer.Launch(dir);
+                _close.Enabled = true;
                 Close();
             }
             catch (Exception ex)
@@ -149,7 +153,7 @@ namespace Saftifikator.Setup
                 _status.Text = ex.Message + "  (подробности: " + Installer.LogPath + ")";
                 // Inputs are re-enabled only on failure so the user can retry; on success the form
                 // closes instead.
-                _install.Enabled = _browse.Enabled = _dir.Enabled = _desktop.Enabled = _launch.Enabled = true;
+                _install.Enabled = _close.Enabled = _browse.Enabled = _dir.Enabled = _desktop.Enabled = _launch.Enabled = true;
             }
             finally { UseWaitCursor = false; }
         }
