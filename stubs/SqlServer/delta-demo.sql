@@ -32,7 +32,7 @@ CREATE TABLE Companies (CompanyID int PRIMARY KEY, Name text, NameInOtherLanguag
 CREATE TABLE CompanyAddresses (CompanyAddressID int PRIMARY KEY, CompanyID int, AddressID int);
 CREATE TABLE AccountingPaymentDetails (PaymentAccountingID int, RefAccountingID int, DocumentID int);
 
--- Sales diary: one row per document of the VIES months [start, end) that posts to the VAT account; the row
+-- Sales diary: one row per document of the VIES months [start, end] that posts to the VAT account; the row
 -- carries the document's first accounting and the totals of all its accountings.
 CREATE FUNCTION fnSaleDiaryReport(p_start timestamp, p_end timestamp, p_vat text, p_mode int)
 RETURNS TABLE (AccountingID int, DocumentType text, DocumentNumber text, DocumentDate timestamp,
@@ -45,7 +45,7 @@ LANGUAGE sql STABLE AS $$
         FROM dbo.Accountings a
         JOIN dbo.AccountingDetails ad ON ad.AccountingID = a.AccountingID
         JOIN dbo.Accounts ac ON ac.AccountID = ad.AccountID
-        WHERE a.ViesMonth >= p_start AND a.ViesMonth < p_end AND a.IsInitialBalance = 0 AND a.DocumentID IS NOT NULL
+        WHERE a.ViesMonth >= p_start AND a.ViesMonth <= p_end AND a.IsInitialBalance = 0 AND a.DocumentID IS NOT NULL
         GROUP BY a.DocumentID
         HAVING bool_or(ac.Number = p_vat))
     SELECT d.first_id, dt.Code, doc.Number, doc.Date::timestamp, COALESCE(NULLIF(c.VatNumber, ''), c.Bulstat), c.Name, d.base, d.vat
@@ -151,7 +151,8 @@ INSERT INTO Documents VALUES
     (1, '0000000101', '2026-11-05', 1), (2, '0000000102', '2026-11-10', 1), (3, '0000000103', '2026-11-12', 2),
     (4, '0000000104', '2026-11-15', 1), (5, '0000000105', '2026-11-16', 1), (6, 'ПКО-17', '2026-11-18', 4),
     (7, '2000000501', '2026-11-07', 1), (8, 'ПН-301', '2026-11-20', 3), (9, '3000000077', '2026-11-09', 1),
-    (10, '0000000106', '2026-11-22', 1), (11, 'БД-88', '2026-11-25', 3), (12, 'ПКО-2025', '2025-12-15', 4);
+    (10, '0000000106', '2026-11-22', 1), (11, 'БД-88', '2026-11-25', 3), (12, 'ПКО-2025', '2025-12-15', 4),
+    (13, '0000000099', '2026-10-28', 1), (14, '0000000107', '2026-12-01', 1);
 INSERT INTO VatTerms VALUES (1, 'Без ДДС'), (2, '20 %'), (3, '9 %'), (4, '0 %'), (5, 'ВОД'), (6, 'Освободена доставка'),
     (7, 'Покупка с пълен кредит'), (8, 'Покупка без кредит'), (9, 'Покупка с частичен кредит'), (10, 'ВОП'), (11, 'Услуги в ЕС');
 INSERT INTO Currencies VALUES (1, 'EUR'), (2, 'USD');
@@ -179,7 +180,9 @@ INSERT INTO Accountings VALUES
     (11, '110', '2026-11-09', '2026-11-09 10:05', 2, 0, 5, 1, 1, 9, '2026-11-01'),
     (12, '111', '2026-11-22', '2026-11-22 10:00', 3, 0, 1, 1, 1, 10, '2026-11-01'),
     (13, '112', '2026-11-25', '2026-11-25 10:00', 1, 0, 6, 1, 1, 11, '2026-11-01'),
-    (14, '2025-77', '2025-12-15', '2025-12-15 10:00', 1, 0, 3, 1, 1, 12, '2025-12-01');
+    (14, '2025-77', '2025-12-15', '2025-12-15 10:00', 1, 0, 3, 1, 1, 12, '2025-12-01'),
+    (15, '099', '2026-10-28', '2026-10-28 10:00', 3, 0, 5, 1, 1, 13, '2026-11-01'),
+    (16, '113', '2026-12-01', '2026-12-01 10:00', 3, 0, 1, 1, 1, 14, '2026-12-01');
 INSERT INTO AccountingDetails VALUES
     -- opening balances 01.01.2026
     (1, 1, 21, NULL, 1, 10000, 0, 1, NULL, NULL), (2, 1, 12, NULL, 1, 5000, 0, 1, NULL, NULL),
@@ -208,5 +211,9 @@ INSERT INTO AccountingDetails VALUES
     -- bank fee
     (37, 13, 23, 21, 1, 5, 0, 1, NULL, NULL), (38, 13, 21, 23, -1, 0, 5, 1, NULL, NULL),
     -- 2025, in lev: a customer paid into the lev account, which is mapped to the euro account
-    (39, 14, 30, 15, 1, 195.58, 0, 1, NULL, NULL), (40, 14, 15, 30, -1, 0, 195.58, 1, 1, NULL);
+    (39, 14, 30, 15, 1, 195.58, 0, 1, NULL, NULL), (40, 14, 15, 30, -1, 0, 195.58, 1, 1, NULL),
+    -- exempt services posted in October and declared in the November diary
+    (41, 15, 15, 25, 1, 300, 0, 1, 4, NULL), (42, 15, 25, 15, -1, 0, 300, 6, NULL, NULL), (43, 15, 18, 15, -1, 0, 0, 6, NULL, NULL),
+    -- a sale of the next month, dated on its first day
+    (44, 16, 15, 24, 1, 120, 0, 1, 1, NULL), (45, 16, 24, 15, -1, 0, 100, 2, NULL, NULL), (46, 16, 18, 15, -1, 0, 20, 2, NULL, NULL);
 INSERT INTO AccountingPaymentDetails VALUES (7, 6, 6), (9, 8, 8);

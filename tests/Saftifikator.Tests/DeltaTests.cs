@@ -96,8 +96,9 @@ public class DeltaTests
     public void Diaries_give_one_row_a_document_and_siblings_join_a_split_document()
     {
         var sales = Read(r => r.ReadSalesDiary(Nov, Dec));
-        Assert.Equal(6, sales.Count);
-        Assert.Equal((4700m, 329m), (sales.Sum(s => s.Base), sales.Sum(s => s.Vat)));
+        // The October posting declared in November counts; the first day of December does not.
+        Assert.Equal(7, sales.Count);
+        Assert.Equal((5000m, 329m), (sales.Sum(s => s.Base), sales.Sum(s => s.Vat)));
         Assert.Equal((-100m, -20m, "03"), (sales.Single(s => s.DocNumber == "0000000103").Base, sales.Single(s => s.DocNumber == "0000000103").Vat,
             sales.Single(s => s.DocNumber == "0000000103").DocType));
         var purchases = Read(r => r.ReadPurchaseDiary(Nov, Dec));

@@ -20,7 +20,7 @@ public class MonthTests
         Assert.Contains(result.Issues, i => i.StartsWith("Партньор „Иван Георгиев“: идентификатор 155 (вътрешен код"));
         Assert.Contains(result.Issues, i => i.StartsWith("Сметка 453/1 „ДДС покупки“ е подадена като 4531 по предложение (по номера)"));
         var f = result.File;
-        Assert.Equal(("204567891", 6, 2, 2), (f.Header.Eik, f.SalesInvoices.Count, f.PurchaseInvoices.Count, f.Payments.Count));
+        Assert.Equal(("204567891", 7, 2, 2), (f.Header.Eik, f.SalesInvoices.Count, f.PurchaseInvoices.Count, f.Payments.Count));
         // A partner whose EIK is all nines goes the no-EIK way; Делта Про's placeholder partner is the company itself.
         Assert.Contains(result.Issues, i => i.StartsWith("Партньор „Петър Стоянов“: идентификатор 157 (вътрешен код"));
         Assert.Equal("10204567891", f.SalesInvoices.Single(i => i.InvoiceNo == "0000000104").PartnerId);
@@ -28,6 +28,9 @@ public class MonthTests
         Assert.Equal(600m, f.PurchaseInvoices.Single(i => i.InvoiceNo == "3000000077").NetTotal + f.PurchaseInvoices.Single(i => i.InvoiceNo == "3000000077").VatTotal);
         Assert.Contains(f.Customers, c => c.Id == "11DE123456789" && c.Address.Country == "DE");
         Assert.Contains(f.Payments, p => p.Method == "CA" && p.Lines.Single().SourceDocumentId == "0000000105");
+        // The invoice built from the October posting carries its exempt code, and the tax table has every code the invoices use.
+        Assert.Equal("100219", f.SalesInvoices.Single(i => i.InvoiceNo == "0000000099").Lines.Single().Tax.TaxCode);
+        Assert.All(f.SalesInvoices.Concat(f.PurchaseInvoices).SelectMany(i => i.Lines), l => Assert.Contains(f.TaxTable, t => t.TaxCode == l.Tax.TaxCode));
 
         var profile = new ClientProfile();
         foreach (var s in service.SuggestAccounts(DeltaTests.Demo, profile).Where(s => s.NraAccount != null))

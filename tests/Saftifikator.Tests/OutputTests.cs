@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Saftifikator.Core;
 using Saftifikator.Core.Export;
 using Saftifikator.Core.Licensing;
@@ -24,7 +25,7 @@ public class OutputTests
         var sheets = XlsxReader.Read(path);
         Assert.Equal(["За попълване", "Партньори", "Сметки", "Проверки", "Схема на НАП"], sheets.Select(s => s.Name));
         Assert.Equal(["411/1", "Клиенти", "411", "Вземания от клиенти", "по номера", "за преглед: по номера"], sheets[2].Rows[2]);
-        Assert.Equal("6", sheets[3].Rows.Single(r => r.Length > 0 && r[0] == "Дневник продажби: брой документи")[1]);
+        Assert.Equal("7", sheets[3].Rows.Single(r => r.Length > 0 && r[0] == "Дневник продажби: брой документи")[1]);
 
         var data = PartnersImport.Read(path);
         Assert.Equal("204567891", data.Eik);
@@ -38,8 +39,12 @@ public class OutputTests
     public void The_month_file_of_the_demo_database_is_valid_and_a_damaged_copy_is_not()
     {
         var path = TempFile("204567891_11_2026.xml");
-        new SaftXmlWriter().Write(Month().File, path);
+        var file = Month().File;
+        file.Payments[0].Lines.Add(file.Payments[0].Lines[0]);   // a payment with two lines
+        new SaftXmlWriter().Write(file, path);
         Assert.Empty(XsdValidator.Validate(path, 200));
+        var payments = XDocument.Load(path).Descendants().Single(e => e.Name.LocalName == "Payments");
+        Assert.Equal(payments.Elements().Count(e => e.Name.LocalName == "Payment").ToString(), payments.Elements().First().Value);
 
         var damaged = File.ReadAllText(path).Replace("<nsSAFT:AccountID>411</nsSAFT:AccountID>", "<nsSAFT:AccountID>41A</nsSAFT:AccountID>")
             .Replace("<nsSAFT:DefaultCurrencyCode>EUR</nsSAFT:DefaultCurrencyCode>", "<nsSAFT:DefaultCurrencyCode>BGN</nsSAFT:DefaultCurrencyCode>");

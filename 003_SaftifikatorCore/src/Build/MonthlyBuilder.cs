@@ -278,6 +278,13 @@ public sealed class MonthlyBuilder
             foreach (var acc in loaded)
                 accById[acc.AccountingID] = acc;
 
+            // Entries of other months can carry VAT terms that this month's entries do not; their
+            // codes join the tax table, so every invoice line's code is in it.
+            foreach (var v in loaded.SelectMany(a => a.Lines).Select(l => l.VatTermID).Where(v => v != 1).Distinct().OrderBy(v => v))
+                if (Nra.VatTermToTaxCode.TryGetValue(v, out var t) && !model.TaxTable.Any(e => e.TaxCode == t.Item1))
+                    model.TaxTable.Add(new SaftTaxEntry("100", "Данък върху добавената стойност", t.Item1, t.Item2, t.Item3,
+                        t.Item1 == "100332" ? _profile.PartialCreditCoefficient ?? 1m : null));
+
             // Партньорите на дочетените обложки, които още не са прочетени
             foreach (var (cid, p) in _delta.ReadPartners(loaded
                 .SelectMany(a => a.Lines)

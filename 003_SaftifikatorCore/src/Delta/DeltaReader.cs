@@ -306,7 +306,7 @@ public sealed class DeltaReader
             FROM dbo.fnSaleDiaryReport(@start, @end, @vatAcc, 1)
             """, r => new DiaryRow(r.Int("AccountingID"), r.Str("DocumentType"), r.Str("DocumentNumber"),
                 r.Date("DocumentDate"), r.Str("CompanyVATNumber"), r.Str("CompanyName"), r.Dec("Base"), r.Dec("Vat")),
-            ("@start", start), ("@end", endExclusive), ("@vatAcc", vatSaleAccount));
+            ("@start", start), ("@end", endExclusive.Date.AddDays(-1)), ("@vatAcc", vatSaleAccount)); // функцията на дневника приема включителен край
 
     /// <summary>
     /// The end date passed to the diary function is moved back one day. For example, an exclusive 1

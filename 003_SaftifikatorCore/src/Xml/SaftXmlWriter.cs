@@ -538,8 +538,8 @@ public sealed class SaftXmlWriter
     private void WritePayments(List<SaftPayment> list)
     {
         Start("Payments");
-        // Payments count lines rather than payments, unlike the invoice and ledger sections.
-        E("NumberOfEntries", list.Sum(p => p.Lines.Count));
+        // Payments count Payment elements, like the invoice and ledger sections.
+        E("NumberOfEntries", list.Count);
         E("TotalDebit", list.SelectMany(p => p.Lines).Where(l => l.IsDebit).Sum(l => l.Amount));
         E("TotalCredit", list.SelectMany(p => p.Lines).Where(l => !l.IsDebit).Sum(l => l.Amount));
         // An empty section gets a single dummy payment, which is not reflected in the count or
