@@ -49,6 +49,7 @@ public sealed partial class MainForm
                 ? $"Версия {info.Version} е свалена, но не се сложи — програмата беше отворена и на друго място. Затворете другите ѝ прозорци и натиснете „Обнови сега“."
                 : $"Версия {info.Version} е свалена и ще се сложи сама при следващото пускане на програмата.";
             _updateBar.Visible = true;
+            _updateBar.Controls.OfType<Button>().First().Visible = true;
         }
         else if (info?.Version is not null)
         {

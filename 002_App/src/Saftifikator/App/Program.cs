@@ -25,10 +25,10 @@ static class Program
         {
             form.ShotsDir = args[i + 1];
             int y = System.Array.IndexOf(args, "--year"), m = System.Array.IndexOf(args, "--month");
-            // Year and month are applied only when both flags have a value. A non-numeric value
-            // makes int.Parse throw here, before Application.Run, so the ThreadException handler
-            // does not handle it.
-            if (y >= 0 && m >= 0 && y + 1 < args.Length && m + 1 < args.Length) { form.ShotsYear = int.Parse(args[y + 1]); form.ShotsMonth = int.Parse(args[m + 1]); }
+            // Year and month are applied only when both flags have a numeric value; otherwise the
+            // run keeps the month the form starts with.
+            if (y >= 0 && m >= 0 && y + 1 < args.Length && m + 1 < args.Length
+                && int.TryParse(args[y + 1], out var year) && int.TryParse(args[m + 1], out var month)) { form.ShotsYear = year; form.ShotsMonth = month; }
             int f = System.Array.IndexOf(args, "--filter");
             if (f >= 0 && f + 1 < args.Length) form.ShotsFilter = args[f + 1];
             int im = System.Array.IndexOf(args, "--import");
