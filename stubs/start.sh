@@ -30,10 +30,10 @@ settings.update(LicenseServer="http://127.0.0.1:8765/", UpdateServer="http://127
 json.dump(settings, open(path, "w", encoding="utf-8"), indent=2, ensure_ascii=False)
 PY
 
-dotnet build "$root/002_App/Saftifikator.App.csproj" -nologo -v q -clp:ErrorsOnly
+dotnet build "$root/Saftifikator.App/Saftifikator.App.csproj" -nologo -v q -clp:ErrorsOnly
 args=() prev=""
 for a in "$@"; do [[ "$prev" == --shots || "$prev" == --conn || "$prev" == --import ]] && args+=("$(realpath -m "$a")") || args+=("$a"); prev=$a; done
-cd "$root/002_App/bin/Debug/net48"
+cd "$root/Saftifikator.App/bin/Debug/net48"
 export MONO_IOMAP=all PATH="$root/stubs/Shell:$PATH"
 # Mono's X input method crashes on keys it has to look up (Xutf8LookupString); plain key lookup instead.
 export MONO_WINFORMS_XIM_STYLE=disabled
