@@ -46,7 +46,7 @@ public sealed partial class MainForm
     private static readonly DateTime FirstPeriod = new(2026, 1, 1);
     private bool _settingPeriod;
 
-     private TabPage BuildMonthTab()
+    private TabPage BuildMonthTab()
     {
         int ScaledWidth(int at96) => (int)(at96 * AutoScaleFactor.Width); // Mono has no LogicalToDeviceUnits
 

@@ -20,7 +20,7 @@ public sealed partial class MainForm
 
     private static readonly Color FromFile = Color.FromArgb(0xDD, 0xF1, 0xE4);
 
-     private TabPage BuildPartnersTab()
+    private TabPage BuildPartnersTab()
     {
         _partners.Columns.Add(Col("Партньор", 30));
         _partners.Columns.Add(Col("ЕИК", 11));

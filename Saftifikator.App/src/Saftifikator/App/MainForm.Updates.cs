@@ -10,7 +10,7 @@ namespace Saftifikator.App;
 /// </summary>
 public sealed partial class MainForm
 {
-     private readonly UpdateService _updates = new();
+    private readonly UpdateService _updates = new();
     private UpdateInfo? _readyUpdate;          // a downloaded, verified update waiting for a click
     private bool _closingForUpdate;
     private readonly Panel _updateBar = new() { Dock = DockStyle.Bottom, Height = 34, Visible = false,
@@ -18,7 +18,7 @@ public sealed partial class MainForm
     private readonly Label _updateText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft,
         ForeColor = Green, AutoEllipsis = true };
 
-     private void BuildUpdateBar()
+    private void BuildUpdateBar()
     {
         var update = Btn("Обнови сега", (_, _) => ApplyUpdate());
         update.Dock = DockStyle.Right;
