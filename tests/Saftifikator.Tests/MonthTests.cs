@@ -82,6 +82,6 @@ public class MonthTests
         Assert.False(Nra.IsCashAccount("411/1"));
         Assert.Equal("Стоки", Nra.AccountNames["304"]);
         Assert.DoesNotContain(1, Nra.VatTermToTaxCode.Keys);
-        Assert.Equal("100332", Nra.VatTermToTaxCode[9].Item1);
+        Assert.Equal("100332", Nra.VatTermToTaxCode[9].Code);
     }
 }

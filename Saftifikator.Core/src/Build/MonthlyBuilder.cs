@@ -236,8 +236,8 @@ public sealed class MonthlyBuilder
             .Where(v => v != 1).Distinct().OrderBy(v => v))
         {
             if (!Nra.VatTermToTaxCode.TryGetValue(v, out var t)) continue;
-            model.TaxTable.Add(new SaftTaxEntry("100", "Данък върху добавената стойност", t.Item1, t.Item2, t.Item3,
-                t.Item1 == "100332" ? _profile.PartialCreditCoefficient ?? 1m : null));
+            model.TaxTable.Add(new SaftTaxEntry("100", "Данък върху добавената стойност", t.Code, t.Description, t.Percentage,
+                t.Code == "100332" ? _profile.PartialCreditCoefficient ?? 1m : null));
         }
 
         foreach (var (account, code) in _profile.TaxCodeByAccount)
@@ -281,9 +281,9 @@ public sealed class MonthlyBuilder
             // Entries of other months can carry VAT terms that this month's entries do not; their
             // codes join the tax table, so every invoice line's code is in it.
             foreach (var v in loaded.SelectMany(a => a.Lines).Select(l => l.VatTermID).Where(v => v != 1).Distinct().OrderBy(v => v))
-                if (Nra.VatTermToTaxCode.TryGetValue(v, out var t) && !model.TaxTable.Any(e => e.TaxCode == t.Item1))
-                    model.TaxTable.Add(new SaftTaxEntry("100", "Данък върху добавената стойност", t.Item1, t.Item2, t.Item3,
-                        t.Item1 == "100332" ? _profile.PartialCreditCoefficient ?? 1m : null));
+                if (Nra.VatTermToTaxCode.TryGetValue(v, out var t) && !model.TaxTable.Any(e => e.TaxCode == t.Code))
+                    model.TaxTable.Add(new SaftTaxEntry("100", "Данък върху добавената стойност", t.Code, t.Description, t.Percentage,
+                        t.Code == "100332" ? _profile.PartialCreditCoefficient ?? 1m : null));
 
             // Партньорите на дочетените обложки, които още не са прочетени
             foreach (var (cid, p) in _delta.ReadPartners(loaded
@@ -582,8 +582,8 @@ public sealed class MonthlyBuilder
             // 453 lines carry the tax amount. Other lines carry their value as the base and a zero
             // tax.
             if (l.AccountNumber.StartsWith("453"))
-                return new SaftTax("100", t.Item1, t.Item3, null, new SaftAmount(l.Value, "EUR", null, null));
-            return new SaftTax("100", t.Item1, t.Item3, l.Value, new SaftAmount(0m, "EUR", null, null));
+                return new SaftTax("100", t.Code, t.Percentage, null, new SaftAmount(l.Value, "EUR", null, null));
+            return new SaftTax("100", t.Code, t.Percentage, l.Value, new SaftAmount(0m, "EUR", null, null));
         }
 
         return new SaftTax("000", "000000", null, null, new SaftAmount(0m, "EUR", null, null));
@@ -732,7 +732,7 @@ public sealed class MonthlyBuilder
         if (!Nra.VatTermToTaxCode.TryGetValue(vatTerm, out var t))
             return new SaftTax("000", "000000", null, null, new SaftAmount(0m, "EUR", null, null));
 
-        return new SaftTax("100", t.Item1, t.Item3, null,
+        return new SaftTax("100", t.Code, t.Percentage, null,
             new SaftAmount(amount, "EUR", null, null));
     }
 

@@ -209,8 +209,8 @@ public sealed class DeltaReader
             WHERE a.AccountingDate >= @start AND a.AccountingDate < @end AND (@ini = 1 OR a.IsInitialBalance = 0)
             ORDER BY ad.AccountingID, ad.AccountingDetailID
             """, r => (
-                r.Int("AccountingID"),
-                new DeltaLine(r.Int("AccountingDetailID"), r.Int("AccountID"), r.Str("AccountNumber"), r.StrOrNull("CategoryCode"),
+                AccountingID: r.Int("AccountingID"),
+                Line: new DeltaLine(r.Int("AccountingDetailID"), r.Int("AccountID"), r.Str("AccountNumber"), r.StrOrNull("CategoryCode"),
                     r.IntOrNull("RefAccountID"), r.Int("Sign"), r.Dec("Amount"), r.Dec("RefAmount"), r.Int("VatTermID"), r.IntOrNull("CompanyID"),
                     r.StrOrNull("CurrencyCode"), r["CurrencyAmount"] is DBNull ? null : r.Dec("CurrencyAmount"),
                     r["ExchangeRate"] is DBNull ? null : r.Dec("ExchangeRate")))
@@ -218,7 +218,7 @@ public sealed class DeltaReader
         {
             // Lines arrive ordered by AccountingID and AccountingDetailID, so each header's Lines
             // keep detail order. Lines with no matching header are ignored.
-            if (byId.TryGetValue(l.Item1, out var h)) h.Lines.Add(l.Item2);
+            if (byId.TryGetValue(l.AccountingID, out var h)) h.Lines.Add(l.Line);
         }
         return headers;
     }
@@ -272,16 +272,16 @@ public sealed class DeltaReader
             ORDER BY ad.AccountingID, ad.AccountingDetailID
             """
             , r => (
-                r.Int("AccountingID"),
-                new DeltaLine(r.Int("AccountingDetailID"), r.Int("AccountID"), r.Str("AccountNumber"), r.StrOrNull("CategoryCode"),
+                AccountingID: r.Int("AccountingID"),
+                Line: new DeltaLine(r.Int("AccountingDetailID"), r.Int("AccountID"), r.Str("AccountNumber"), r.StrOrNull("CategoryCode"),
                     r.IntOrNull("RefAccountID"), r.Int("Sign"), r.Dec("Amount"), r.Dec("RefAmount"), r.Int("VatTermID"), r.IntOrNull("CompanyID"),
                     r.StrOrNull("CurrencyCode"), r["CurrencyAmount"] is DBNull ? null : r.Dec("CurrencyAmount"),
                     r["ExchangeRate"] is DBNull ? null : r.Dec("ExchangeRate")))))
         {
             // Only lines of accountings dated before EuroDate are converted; later ones are kept
             // as read. Lines whose AccountingID has no header are dropped.
-            if (byId.TryGetValue(l.Item1, out var hh))
-                hh.Lines.Add(hh.AccountingDate < EuroDate ? ToEuro(l.Item2) : l.Item2);
+            if (byId.TryGetValue(l.AccountingID, out var hh))
+                hh.Lines.Add(hh.AccountingDate < EuroDate ? ToEuro(l.Line) : l.Line);
         }
         return h;
     }

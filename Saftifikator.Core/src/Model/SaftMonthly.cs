@@ -15,7 +15,7 @@ public sealed class SaftMonthly
     public List<SaftTransaction> Transactions { get; } = [];
     public List<SaftTaxEntry> TaxTable { get; } = [];
     /// <summary>Unit of measure: code and description.</summary>
-    public List<(string, string)> Uom { get; } = [];
+    public List<(string Code, string Description)> Uom { get; } = [];
     public List<SaftProduct> Products { get; } = [];
     public List<SaftInvoice> SalesInvoices { get; } = [];
     public List<SaftInvoice> PurchaseInvoices { get; } = [];

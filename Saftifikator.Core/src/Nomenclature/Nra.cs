@@ -14,7 +14,7 @@ public static class Nra
     /// <summary>
     /// Делта Про VatTermID → (НАП tax code, description, percentage). VatTermID 1 is "no VAT" and is not here.
     /// </summary>
-    public static readonly IReadOnlyDictionary<int, (string, string, decimal?)> VatTermToTaxCode = new Dictionary<int, (string, string, decimal?)>
+    public static readonly IReadOnlyDictionary<int, (string Code, string Description, decimal? Percentage)> VatTermToTaxCode = new Dictionary<int, (string, string, decimal?)>
     {
         [2] = ("100211", "Облагаеми доставки със ставка 20 %", 20m),
         [3] = ("100213", "Облагаеми доставки със ставка 9 %", 9m),
