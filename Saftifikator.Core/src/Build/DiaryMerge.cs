@@ -33,11 +33,11 @@ public static class DiaryMerge
     {
         var all = lines.ToList();
         var baseLines = all.Where(l => IsBaseSide(l, isSale)).ToList();
-        var froBase = baseLines.Where(l => !IsVat(l)).ToList();
+        var baseWithoutVat = baseLines.Where(l => !IsVat(l)).ToList();
         var vat = baseLines.Where(IsVat).Sum(l => l.Value);
         // The tolerance is half a cent. When there are no non-VAT lines on the base side, only the
         // VAT is compared.
-        return (froBase.Count == 0 || Math.Abs(froBase.Sum(l => l.Value) - row.Base) <= 0.005m) &&
+        return (baseWithoutVat.Count == 0 || Math.Abs(baseWithoutVat.Sum(l => l.Value) - row.Base) <= 0.005m) &&
                Math.Abs(vat - row.Vat) <= 0.005m;
     }
 

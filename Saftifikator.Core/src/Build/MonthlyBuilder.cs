@@ -61,7 +61,7 @@ public sealed class MonthlyBuilder
 
         // The first description for each account number is used as the parent's text for
         // sub-accounts named "number/…".
-        var vatByName = accounts.GroupBy(a => a.Number)
+        var nameByNumber = accounts.GroupBy(a => a.Number)
             .ToDictionary(g => g.Key, g => g.First().Description);
 
         foreach (var a in accounts)
@@ -69,12 +69,12 @@ public sealed class MonthlyBuilder
             // For "x/y" numbers the part before the slash is the parent account number passed to
             // the mapper.
             var parentNo = a.Number.Contains('/') ? a.Number.Split('/')[0] : null;
-            var sg = _mapper.Suggest(a, parentNo != null && vatByName.TryGetValue(parentNo, out var p) ? p : null);
+            var suggestion = _mapper.Suggest(a, parentNo != null && nameByNumber.TryGetValue(parentNo, out var p) ? p : null);
             // Accounts with no suggested mapping stay unmapped. If they are active, an issue is
             // reported later.
-            if (sg.NraAccount == null) continue;
-            map[a.AccountID] = sg.NraAccount;
-            if (sg.NeedsReview) suggested[a.AccountID] = sg;
+            if (suggestion.NraAccount == null) continue;
+            map[a.AccountID] = suggestion.NraAccount;
+            if (suggestion.NeedsReview) suggested[a.AccountID] = suggestion;
         }
 
         var turnovers = _delta.ReadAccountTurnovers(start, end)
@@ -123,7 +123,7 @@ public sealed class MonthlyBuilder
         // Резултатът за всеки партньор — изчислява се веднъж, ползва се и за партньорите,
         // и за идентификаторите по обложките.
         var pid = new Dictionary<int, PartnerId.Result>();
-        var ch = header.Address; // собственият адрес — за фактури към служебния партньор
+        var ownAddress = header.Address; // собственият адрес — за фактури към служебния партньор
 
         foreach (var (companyId, p) in partners)
         {
@@ -195,7 +195,7 @@ public sealed class MonthlyBuilder
         }
 
         // Контрагенти със салдата им по партньорските сметки, движени през месеца.
-        var firstIds = accountings.SelectMany(a => a.Lines)
+        var postedPartnerAccounts = accountings.SelectMany(a => a.Lines)
             .Where(l => l.CompanyID.HasValue && IsPartnerAccount(l.AccountNumber))
             .Select(l => (l.CompanyID!.Value, l.AccountID)).ToHashSet();
         var partnerTurnovers = _delta.ReadPartnerTurnovers(start, end);
@@ -203,7 +203,7 @@ public sealed class MonthlyBuilder
         {
             // Only partner-and-account pairs actually posted on partner accounts during the month
             // are listed. Other balances are ignored.
-            if (!firstIds.Contains((t.CompanyID, t.AccountID))) continue;
+            if (!postedPartnerAccounts.Contains((t.CompanyID, t.AccountID))) continue;
             if (!partners.TryGetValue(t.CompanyID, out var p) || !byId.TryGetValue(t.AccountID, out var acc) || IsPlaceholder(p)) continue;
 
             var customer = acc.Number.StartsWith("41") || (acc.CategoryCode ?? "").StartsWith("41");
@@ -302,13 +302,13 @@ public sealed class MonthlyBuilder
         {
             if (!accById.TryGetValue(row.AccountingID, out var a)) continue;
             model.SalesInvoices.Add(BuildInvoice(a, DiaryMerge.LinesFor(a, SiblingsOf(a.AccountingID), row, true), row, true,
-                ownId, IdOf, partners, AccOf, ch));
+                ownId, IdOf, partners, AccOf, ownAddress));
         }
         foreach (var row in purchDiary)
         {
             if (!accById.TryGetValue(row.AccountingID, out var a)) continue;
             model.PurchaseInvoices.Add(BuildInvoice(a, DiaryMerge.LinesFor(a, SiblingsOf(a.AccountingID), row, false), row, false,
-                ownId, IdOf, partners, AccOf, ch));
+                ownId, IdOf, partners, AccOf, ownAddress));
         }
 
         // Разплащания — обложки с каса/банка и контрагент.
@@ -653,7 +653,7 @@ public sealed class MonthlyBuilder
         var lastByTerm = bases.Select((l, i) => (l.VatTermID, i))
             .GroupBy(x => x.VatTermID)
             .ToDictionary(g => g.Key, g => g.Last().i);
-        var sLeft = new Dictionary<int, decimal>(shareByTerm);
+        var shareLeft = new Dictionary<int, decimal>(shareByTerm);
         var remaining = vat;
         for (int i = 0; i < bases.Count; i++)
         {
@@ -670,9 +670,9 @@ public sealed class MonthlyBuilder
                 // of that term takes what is left, so every term's total matches exactly. For
                 // example, bases of 100 and 200 with a share of 60.01: the first line gets
                 // round(60.01*100/300, 2) = 20.00 and the last gets 40.01.
-                s = i == lastByTerm[l.VatTermID] ? sLeft[l.VatTermID]
+                s = i == lastByTerm[l.VatTermID] ? shareLeft[l.VatTermID]
                     : netByTerm[l.VatTermID] == 0 ? 0 : Math.Round(share * l.Value / netByTerm[l.VatTermID], 2);
-                sLeft[l.VatTermID] -= s;
+                shareLeft[l.VatTermID] -= s;
             }
             remaining -= s;
 

@@ -68,13 +68,13 @@ public static class Controls
                 continue;
             // This uses the same sign convention as a.Closing: debit minus credit. For example,
             // EndDebit 500 and EndCredit 200 give 300.
-            var myClosing = d.EndDebit - d.EndCredit;
+            var deltaClosing = d.EndDebit - d.EndCredit;
             // A per-account difference counts only above half a cent.
-            if (Math.Abs(myClosing - a.Closing) > 0.005m)
+            if (Math.Abs(deltaClosing - a.Closing) > 0.005m)
             {
                 mismatched++;
                 f.Differences.Add(new Difference("Оборотна ведомост", "сметка",
-                    $"{a.DeltaNumber} {a.Description}", a.Closing, null, myClosing, null,
+                    $"{a.DeltaNumber} {a.Description}", a.Closing, null, deltaClosing, null,
                     "крайно салдо (дебитно +, кредитно −)"));
             }
         }
