@@ -134,11 +134,11 @@ public sealed class DeltaReader
             // This fallback inlines the ids into the SQL text in chunks of 500 to keep each IN
             // list bounded. For example, 1,200 ids run as 500, 500 and 200. A later row for the
             // same CompanyID overwrites an earlier one.
-            var resCh = new Dictionary<int, DeltaPartner>();
-            foreach (var ch in ids.Chunk(500))
+            var partners = new Dictionary<int, DeltaPartner>();
+            foreach (var chunk in ids.Chunk(500))
             {
                 // The ids are ints, so the inlined text holds only digits and commas.
-                var inline = string.Join(",", ch);
+                var inline = string.Join(",", chunk);
                 var sql = """
                 SELECT c.CompanyID, c.Name, ISNULL(c.NameInOtherLanguage,'') NameLatin, ISNULL(c.Bulstat,'') Bulstat,
                        ISNULL(c.VatNumber,'') VatNumber, c.IsVat,
@@ -150,9 +150,9 @@ public sealed class DeltaReader
                 LEFT JOIN Countries co ON co.CountryID = a.CountryID
                 WHERE c.CompanyID IN (SELECT TRY_CAST(value AS int) FROM STRING_SPLIT(@ids, ','))
                 """.Replace("(SELECT TRY_CAST(value AS int) FROM STRING_SPLIT(@ids, ','))", "(" + inline + ")");
-                foreach (var p in _db.Query(sql, Map)) resCh[p.CompanyID] = p;
+                foreach (var p in _db.Query(sql, Map)) partners[p.CompanyID] = p;
             }
-            return resCh;
+            return partners;
         }
         // Map is shared by both paths so the STRING_SPLIT query and the inlined query build
         // identical records.
@@ -235,7 +235,7 @@ public sealed class DeltaReader
         var idList = string.Join(",", distinct);
         // The header query has no ORDER BY, so the returned list has no set order, unlike
         // ReadAccountings. The IN list is built from ints, so it holds only digits and commas.
-        var h = _db.Query("""
+        var headers = _db.Query("""
             SELECT a.AccountingID, a.Number, a.AccountingDate, a.Date EntryDate, a.TransactionTypeID, a.IsInitialBalance,
                    t.Description Term, rf.Description Reference, u.Name UserName,
                    d.Number DocNumber, d.Date DocDate, dt.Code DocTypeCode, dt.ShortName DocTypeShort
@@ -253,7 +253,7 @@ public sealed class DeltaReader
 
         // AccountingID is the key, so headers must be unique per id, which the IN filter on the
         // primary table gives.
-        var byId = h.ToDictionary(x => x.AccountingID);
+        var byId = headers.ToDictionary(x => x.AccountingID);
         foreach (var l in _db.Query("""
             SELECT ad.AccountingDetailID, ad.AccountingID, ISNULL(eu.AccountID, ad.AccountID) AccountID, ISNULL(eu.Number, acc.Number) AccountNumber,
                    ISNULL(ceu.Code, c.Code) CategoryCode,
@@ -280,10 +280,10 @@ public sealed class DeltaReader
         {
             // Only lines of accountings dated before EuroDate are converted; later ones are kept
             // as read. Lines whose AccountingID has no header are dropped.
-            if (byId.TryGetValue(l.AccountingID, out var hh))
-                hh.Lines.Add(hh.AccountingDate < EuroDate ? ToEuro(l.Line) : l.Line);
+            if (byId.TryGetValue(l.AccountingID, out var header))
+                header.Lines.Add(header.AccountingDate < EuroDate ? ToEuro(l.Line) : l.Line);
         }
-        return h;
+        return headers;
     }
 
     /// <summary>
