@@ -139,19 +139,19 @@ public static class VatFiles
         period = line.Substring(PeriodAt, 6).Trim();
         var docNo = line.Substring(DocNoAt, DocNoLen).Trim();
         // An amount that does not parse counts as zero, and the row is still kept.
-        decimal A(int i) => decimal.TryParse(line.Substring(AmountsAt + i * AmountLen, AmountLen).Trim(),
+        decimal Amount(int i) => decimal.TryParse(line.Substring(AmountsAt + i * AmountLen, AmountLen).Trim(),
             NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : 0m;
         // For purchases the base is amounts 0, 1 and 3, and the VAT is amounts 2 and 4. Sales use
         // only the first two amounts.
         return isSale
-            ? new Row(docNo, A(0), A(1))
-            : new Row(docNo, A(0) + A(1) + A(3), A(2) + A(4));
+            ? new Row(docNo, Amount(0), Amount(1))
+            : new Row(docNo, Amount(0) + Amount(1) + Amount(3), Amount(2) + Amount(4));
     }
 
     /// <summary>
     /// Сравнява по точно съвпадение на номер, основа и ДДС; повтарящите се редове се сдвояват поотделно.
     /// </summary>
-    public static (List<Row> OnlyIn, List<Row> OnlyOurs) Diff(IEnumerable<Row> file, IEnumerable<Row> ours)
+    public static (List<Row> OnlyFile, List<Row> OnlyOurs) Diff(IEnumerable<Row> file, IEnumerable<Row> ours)
     {
         // Records compare by value, so each distinct row is counted. A document that appears twice
         // on both sides pairs off twice, and a third copy in the file stays unmatched.

@@ -25,16 +25,16 @@ public static class PartnersImport
             {
                 string[] head = sheet.Rows[headPos].Select(c => c.Trim()).ToArray();
 
-                int idName = Find(head, "Партньор");
-                int idCity = Find(head, "Град");
-                if (idName < 0 || idCity < 0)
+                int colName = Find(head, "Партньор");
+                int colCity = Find(head, "Град");
+                if (colName < 0 || colCity < 0)
                     continue;
 
-                int idCode = Find(head, "Код");
-                int idEik = Find(head, "ЕИК");
-                int idId = Find(head, "Идентификатор");
-                int idCty = Find(head, "Държава");
-                int idRel = Find(head, "Свързано");
+                int colCode = Find(head, "Код");
+                int colEik = Find(head, "ЕИК");
+                int colId = Find(head, "Идентификатор");
+                int colCountry = Find(head, "Държава");
+                int colRelated = Find(head, "Свързано");
 
                 string? eik = null;
                 // The company's own ЕИК is taken from the first cell above the header that holds
@@ -48,23 +48,23 @@ public static class PartnersImport
                 {
                     // Missing columns have index -1, and short rows end early, so both read as an
                     // empty string instead of throwing.
-                    string G(int i) => i >= 0 && i < row.Length ? row[i].Trim() : "";
+                    string Cell(int i) => i >= 0 && i < row.Length ? row[i].Trim() : "";
 
-                    if (G(idName).Length == 0 && G(idCode).Length == 0)
+                    if (Cell(colName).Length == 0 && Cell(colCode).Length == 0)
                         continue;
 
                     // A code stored as a number may come as "123.0"; the part before the dot is
                     // parsed, and an unparsable or empty code becomes null.
-                    int? code = int.TryParse(Whole(G(idCode)), out int c) ? c : null;
+                    int? code = int.TryParse(Whole(Cell(colCode)), out int c) ? c : null;
 
                     rows.Add(new Row(
                         code,
-                        G(idName),
-                        PartnerId.Digits(G(idEik)),
-                        G(idId).Replace(" ", "").ToUpperInvariant(),
-                        G(idCity),
-                        G(idCty).ToUpperInvariant(),
-                        idRel >= 0 ? IsYes(G(idRel)) : (bool?)null));
+                        Cell(colName),
+                        PartnerId.Digits(Cell(colEik)),
+                        Cell(colId).Replace(" ", "").ToUpperInvariant(),
+                        Cell(colCity),
+                        Cell(colCountry).ToUpperInvariant(),
+                        colRelated >= 0 ? IsYes(Cell(colRelated)) : null));
                 }
 
                 return new FileData(eik, rows);

@@ -39,8 +39,8 @@ public static class XlsxReader
             ?? throw new InvalidDataException("Файлът не е Excel книга (.xlsx)."));
 
         var rels = new Dictionary<string, string>();
-        if (Find(zip, @"xl/_rels/workbook.xml.rels") is { } rels0)
-            foreach (var r in Load(rels0).Root!.Elements(P + "Relationship"))
+        if (Find(zip, @"xl/_rels/workbook.xml.rels") is { } relsEntry)
+            foreach (var r in Load(relsEntry).Root!.Elements(P + "Relationship"))
                 rels[(string)r.Attribute("Id")!] = (string)r.Attribute("Target")!;
 
         var result = new List<Sheet>();
