@@ -4,7 +4,7 @@ using Saftifikator.Core.Model;
 namespace Saftifikator.Core.Checks;
 
 /// <summary>
-/// The cross checks against Делта Про (§5). Each one compares the file’s totals with
+/// The cross checks against Делта Про. Each one compares the file’s totals with
 /// Делта Про's own books. Делта Про is only read; the differences found are added to the file's
 /// difference and issue lists.
 /// </summary>
@@ -120,7 +120,7 @@ public static class Controls
         lines.Add(new Line("Дневник покупки: данъчна основа", pBase, purchases.Sum(s => s.Base), Tol(pBase, purchases.Sum(s => s.Base))));
         lines.Add(new Line("Дневник покупки: ДДС", pVat, purchases.Sum(s => s.Vat), Tol(pVat, purchases.Sum(s => s.Vat))));
 
-        // ── Document by document (§4 and §5.2 are about documents, not only totals) ──
+        // ── Document by document, not only totals ──
         var byDocument = f.SalesInvoices.Concat(f.PurchaseInvoices)
                           .Where(i => Math.Abs(i.NetTotal - i.DiaryBase) > 0.005m || Math.Abs(i.VatTotal - i.DiaryVat) > 0.005m)
                           .ToList();
@@ -140,7 +140,7 @@ public static class Controls
         if (byDocument.Count > OnScreen)
             f.Issues.Add(More(byDocument.Count - OnScreen, "документа с разлика спрямо дневниците"));
 
-        // ── GL debit/credit balance (§4.7) of the file's transactions ─────
+        // ── GL debit/credit balance of the file's transactions ─────
         var gd = f.Transactions.SelectMany(t => t.Lines).Where(l => l.IsDebit).Sum(l => l.Amount.Amount);
         var gc = f.Transactions.SelectMany(t => t.Lines).Where(l => !l.IsDebit).Sum(l => l.Amount.Amount);
         lines.Add(new Line("GL: общ дебит = общ кредит", gd, gc, Tol(gd, gc)));

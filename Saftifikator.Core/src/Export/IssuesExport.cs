@@ -39,7 +39,7 @@ public static class IssuesExport
         {
             var period = $"{r.Month:00}.{r.Year}";
 
-            // ── 1. What to fill in before the SAF-T file ─────
+            // ── What to fill in before the SAF-T file ─────
             var todo = new XlsxSheet("За попълване", [6, 14, 78, 52]) { HeaderRow = 2 };
             todo.Add(new XlsxCell(firm + " — за попълване преди SAF-T файла за " + period +
                 (r.Issues.Count == 0 ? ": няма нищо." : ""), XlsxStyle.Title));
@@ -52,7 +52,7 @@ public static class IssuesExport
             }
             sheets.Add(todo);
 
-            // ── 2. Partners to fill in — from the file by itself ──────────────
+            // ── Partners to fill in — from the file by itself ──────────────
             var enrich = new XlsxSheet("Партньори", [8, 44, 14, 16, 20, 20, 10, 11, 44]) { HeaderRow = 2 };
             enrich.Add(new XlsxCell(firm + " — за попълване преди SAF-T файла за " + period +
                 " — партньори. Попълнете жълтите клетки и заредете файла в раздел „Партньори“.", XlsxStyle.Title));
@@ -95,7 +95,7 @@ public static class IssuesExport
         }
         if (r != null)
         {
-            // ── 3. Controls — the file's totals vs Delta's ────────────────
+            // ── Controls — the file's totals vs Delta's ────────────────
             var controls = new XlsxSheet("Проверки", [62, 16, 16, 14, 10]) { HeaderRow = 2 };
             int differ = r.Controls.Count(c => !c.Ok);
             controls.Add(new XlsxCell($"{firm} — проверки на SAF-T файла за {r.Month:00}.{r.Year} срещу Делта Про: " +
@@ -107,7 +107,7 @@ public static class IssuesExport
             if (r.VatFilesNote != null) controls.Add(new XlsxCell(r.VatFilesNote));
             sheets.Add(controls);
 
-            // ── 4. The balance differences — account by account and customer/supplier by customer/supplier ─────
+            // ── The balance differences — account by account and customer/supplier by customer/supplier ─────
             if (r.File.Differences.Count > 0)
             {
                 var diffs = new XlsxSheet("Разлики", [24, 12, 40, 16, 14, 16, 14, 14, 60]) { HeaderRow = 2 };
