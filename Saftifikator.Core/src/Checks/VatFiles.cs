@@ -135,7 +135,7 @@ public static class VatFiles
         // The minimum length is 167 + 2*15 = 197 characters for sales and 167 + 5*15 = 242 for
         // purchases. Shorter lines are skipped.
         if (line.Length < AmountsAt + nAmounts * AmountLen) return null;
-        taxpayer = line[..15].Trim();
+        taxpayer = line[..PeriodAt].Trim();
         period = line.Substring(PeriodAt, 6).Trim();
         var docNo = line.Substring(DocNoAt, DocNoLen).Trim();
         // An amount that does not parse counts as zero, and the row is still kept.

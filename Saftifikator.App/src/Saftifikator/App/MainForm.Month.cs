@@ -39,7 +39,7 @@ public sealed partial class MainForm
     private List<string> _xsdErrors = new();
 
     private readonly ComboBox _month = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 };
-    private readonly NumericUpDown _year = new() { Minimum = 2026, Maximum = 2100, Width = 70 };
+    private readonly NumericUpDown _year = new() { Minimum = FirstPeriod.Year, Maximum = 2100, Width = 70 };
     private readonly Label _periodHint = new() { ForeColor = Color.DimGray };
 
     // The first month a file can be built for.
