@@ -9,5 +9,5 @@ public enum XlsxStyle
     Header,
     ToFill,
     Title,
-    Amount,     // affichage monétaire
+    Amount,     // #,##0.00
 }
